@@ -61,7 +61,7 @@ namespace TeleportableWagon {
 
     /// <summary>
     /// Up to five rechecks, one second after arrival and then every half second. It stops early
-    /// once the player is within 3 units of targetPos.
+    /// once the cart is within 3 units of targetPos.
     /// </summary>
     System.Collections.IEnumerator CheckWagonPos() {
       int checks = 5;
@@ -81,7 +81,7 @@ namespace TeleportableWagon {
         var wagonPos = wagon.transform.position;
 
         var targetPos = Wagon.targetPos;
-        var delta = Vector3.Distance(playerPos, targetPos);
+        var delta = Vector3.Distance(wagonPos, targetPos);
         if (delta < 3) {
           yield break;
         }

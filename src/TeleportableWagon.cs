@@ -188,7 +188,7 @@ namespace TeleportableWagon {
     }
 
     private static Vector3 GetRandomPointOnRadius(Vector3 center, float radius) {
-      var angle = (float)(UnityEngine.Random.value * (double)Mathf.PI * 2.0);
+      var angle = UnityEngine.Random.value * Mathf.PI * 2f;
       // Sin on x and Cos on z keep the point level with the center, so height is left to the
       // physics.
       var offset = new Vector3(Mathf.Sin(angle) * radius, 0.0f, Mathf.Cos(angle) * radius);
@@ -285,7 +285,7 @@ namespace TeleportableWagon {
       if (character.GetType() == typeof(Player)) {
         // Only the local player's use sets the tracked cart, so another player's interaction never
         // changes which cart follows this player.
-        if ((Player)character != Player.m_localPlayer) return;
+        if (character != Player.m_localPlayer) return;
         Wagon.SetLastUsedWagon(__instance);
       }
     }

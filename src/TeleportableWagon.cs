@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using System;
+using System.Linq;
 using System.Security.Permissions;
 using UnityEngine;
 #pragma warning disable CS0618 // msc says it's obsolete/deprected
@@ -199,7 +200,7 @@ namespace TeleportableWagon {
     private static int piece_Mask = LayerMask.GetMask("piece");
 
     private static float DistToGround(Vector3 p) {
-      if (Physics.Raycast(p + Vector3.up * 1.0f, Vector3.down, out var hit, 100.0f, terrain_Mask))
+      if (Physics.Raycast(p + Vector3.up, Vector3.down, out var hit, 100.0f, terrain_Mask))
         return hit.distance;
       else
         return -1;
@@ -210,7 +211,7 @@ namespace TeleportableWagon {
       var hits = Physics.SphereCastAll(p + Vector3.up * 0.5f, Mod.collisionRadiusCheck.Value, Vector3.down, 10f, piece_Mask);
       // Starting 0.5 above the point, a hit closer than 0.4 along the cast means a piece reaches
       // down to roughly ground level at that spot.
-      return (System.Linq.Enumerable.Any(hits, hit => hit.distance < 0.4f));
+      return hits.Any(hit => hit.distance < 0.4f);
     }
 
     private static Vagon Find(int uidHash) {
